@@ -27,8 +27,7 @@ internal sealed class LauncherRun : IDisposable
         Directory.CreateDirectory(Windows);
         Directory.CreateDirectory(Home);
         if (webView2) Copy(Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".mono"), Path.Combine(Home, ".mono"), new string[0]);
-        string pythonBin = Command("pyenv", "prefix " + python).Trim() + "/bin";
-        pathVariable = pythonBin + ":" + Path.Combine(RepoRoot, ".tools") + ":/usr/bin:/bin";
+        pathVariable = PythonBin(python) + ":" + Path.Combine(RepoRoot, ".tools") + ":/usr/bin:/bin";
     }
 
     public string App { get { return Path.Combine(root, "app"); } }
@@ -86,6 +85,12 @@ internal sealed class LauncherRun : IDisposable
         psi.Environment["PIP_CONFIG_FILE"] = "/dev/null";
         psi.Environment.Remove("PIP_FIND_LINKS");
         return psi;
+    }
+
+    /// <summary>The bin folder of the machine's Python of that version.</summary>
+    public static string PythonBin(string version)
+    {
+        return Command("pyenv", "prefix " + version).Trim() + "/bin";
     }
 
     public static string Command(string exe, string args)

@@ -75,7 +75,7 @@ public class LauncherTests
         string venv = "/usr/share/BrainShell/venvs/capability";
         try
         {
-            LauncherRun.Command(LauncherRun.Command("pyenv", "prefix 3.12").Trim() + "/bin/python", "-m venv " + venv);
+            LauncherRun.Command(LauncherRun.PythonBin("3.12") + "/python", "-m venv " + venv);
             Directory.CreateDirectory(venv + "/Scripts");
             File.CreateSymbolicLink(venv + "/Scripts/python.exe", "../bin/python");
             using (LauncherRun run = new LauncherRun("3.12", true).Run())
