@@ -36,6 +36,7 @@ internal sealed class LauncherRun : IDisposable
 
     public LauncherRun Run()
     {
+        Directory.CreateDirectory(Path.GetDirectoryName(LogPath));
         File.Delete(LogPath);
         ProcessStartInfo psi = Start("mono", Path.Combine(App, "DesktopLauncher.exe"));
         psi.RedirectStandardError = true;
