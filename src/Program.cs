@@ -14,6 +14,7 @@ internal static class Program
     private const int WM_USER = 0x0400;
     private const int WM_HERMES_SHOW_PANEL = WM_USER + 21;
     private static readonly System.Collections.Generic.List<Process> DesktopProcesses = new System.Collections.Generic.List<Process>();
+    private static readonly object LogLock = new object();
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern IntPtr FindWindow(string lpClassName, string lpWindowName);
@@ -419,8 +420,12 @@ internal static class Program
     private static void Log(string logPath, string message)
     {
         // Logging never throws, so a locked or unwritable log file can't abort the launch.
-        try { File.AppendAllText(logPath, DateTime.Now.ToString("u") + "  " + message + "\r\n"); }
-        catch { }
+        // The lock keeps the stdout and stderr reader threads from finding the file open in each other.
+        lock (LogLock)
+        {
+            try { File.AppendAllText(logPath, DateTime.Now.ToString("u") + "  " + message + "\r\n"); }
+            catch { }
+        }
     }
 
     private static void Fail(string logPath, string message)
