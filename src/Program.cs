@@ -420,7 +420,8 @@ internal static class Program
     private static void Log(string logPath, string message)
     {
         // Logging never throws, so a locked or unwritable log file can't abort the launch.
-        // The lock keeps the main thread and the output reader threads from finding the file open in each other.
+        // The lock keeps the main thread and the output reader threads from finding the file open
+        // in each other.
         lock (LogLock)
         {
             try { File.AppendAllText(logPath, DateTime.Now.ToString("u") + "  " + message + "\r\n"); }
